@@ -400,7 +400,7 @@ namespace REPOCinema
             }
         }
 
-        public static bool LocalIsOwner => false;
+        public static bool LocalIsOwner => CinemaOwner.Is(LocalSteamId);
 
         static string _local;
         static readonly HarmonyLib.AccessTools.FieldRef<PlayerAvatar, string> SteamIdRef =

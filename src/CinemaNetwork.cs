@@ -194,7 +194,7 @@ public class CinemaNetwork : MonoBehaviour, IOnEventCallback, IInRoomCallbacks, 
         // The host passes its own state through the same gate as everyone else, so it ends up
         // holding exactly what receivers would accept.
         ApplyResult own = Gate.TryApply(s, s.HostActor, MasterActor, CinemaIdentity.LocalSteamId);
-        if (own == ApplyResult.Applied) StateChanged?.Invoke(Gate.Current);
+        if (own == ApplyResult.Accepted) StateChanged?.Invoke(Gate.Current);
         else REPOCinemaPlugin.Log.LogWarning(
             $"Own cinema state rev {s.Revision} not applied: {own}");
 
@@ -223,7 +223,7 @@ public class CinemaNetwork : MonoBehaviour, IOnEventCallback, IInRoomCallbacks, 
                 // Accepting or rejecting the state is left entirely to the gate, which gets the
                 // sender's actor, the current master and the sender's Steam ID.
                 ApplyResult r = Gate.TryApply(s, e.Sender, MasterActor, sender);
-                if (r == ApplyResult.Applied) StateChanged?.Invoke(Gate.Current);
+                if (r == ApplyResult.Accepted) StateChanged?.Invoke(Gate.Current);
                 else REPOCinemaPlugin.Log.LogDebug(
                     $"Cinema state rev {s.Revision} from {e.Sender}: {r}");
             }

@@ -58,7 +58,7 @@ namespace REPOCinema
             if (Stream != null && (Stream.Hosting || Stream.Viewing)) Stream.StopAll();
             _streamShown = false;
 
-            if (s.Status == PlaybackStatus.Idle || s.Url.Length == 0)
+            if (s.Status == PlaybackStatus.Stopped || s.Url.Length == 0)
             {
                 Unload(); SetStatus("Stopped"); return;
             }

@@ -16,7 +16,7 @@ namespace REPOCinema
         internal static BepInEx.Logging.ManualLogSource Log;
         internal static ConfigEntry<KeyCode> PanelKey, ViewerMenuKey, PlaceKey, DroneKey;
         internal static ConfigEntry<float> Volume, StartDelay;
-        internal static ConfigEntry<bool> CinemaMode;
+        internal static ConfigEntry<bool> CinemaMode, CinemaShadows;
         internal static ConfigEntry<int> StreamFps, StreamHeight, StreamJpegQuality;
         internal static ConfigEntry<bool> StreamAudio;
         internal static ConfigEntry<int> BackgroundFps;
@@ -58,6 +58,7 @@ namespace REPOCinema
             // Code reading Volume can rely on 0 to 5.
             Volume = Config.Bind("Audio", "Volume", 1f, new ConfigDescription("Local volume (1 = 100%, up to 5 = 500%).", new AcceptableValueRange<float>(0f, 5f)));
             CinemaMode = Config.Bind("Video", "CinemaMode", true, "While a video plays within 25 m: full screen resolution and no game post-processing (grain, bloom, vignette, colour grading...). Local only; costs GPU time.");
+            CinemaShadows = Config.Bind("Video", "CinemaShadows", false, "Soft shadows from the cinema room's key lights. Local only; costs GPU time.");
             StreamFps = Config.Bind("Stream", "FramesPerSecond", 30, new ConfigDescription("Host only: live-stream frame rate.", new AcceptableValueRange<int>(10, 60)));
             // Only the listed heights are accepted. A value outside the list falls back to the
             // default of 540.
