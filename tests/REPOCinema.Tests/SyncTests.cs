@@ -68,4 +68,19 @@ public class SyncTests
         Assert.Equal(Cinema.Net.Current.Revision, s.Revision);
         Assert.Equal(4f, s.TvPose[2], tolerance: 0.001f);
     }
+
+    [Fact]
+    public void LiveStreamStateShowsThatThisVersionCannotShowIt()
+    {
+        Cinema.Reset();
+        Cinema.Start(2, 1, "Level", (1, "Host"));
+        var live = Placed(1);
+        live.StreamLive = true;
+        Cinema.FromHost(live);
+        Assert.Equal("Live", Cinema.Playback.Status);
+        Assert.False(Cinema.Playback.ContentShowing);
+        Assert.Equal("This version cannot show live streams.", Cinema.Find<CinemaWorldObject>().StatusText.text);
+        Cinema.FromHost(Placed(2));
+        Assert.Equal("Stopped", Cinema.Find<CinemaWorldObject>().StatusText.text);
+    }
 }
