@@ -246,7 +246,7 @@ namespace REPOCinema
                 if (l == null || !l.enabled || l.type == LightType.Directional) continue;
                 // Lights on player avatars and the add-on's own objects, whose names start with
                 // "REPOCinema", are left alone.
-                if (l.GetComponentInParent<PlayerAvatar>() != null || l.name.StartsWith("REPOCinema")) continue;
+                if (l.GetComponentInParent<PlayerAvatar>() != null || l.transform.root.name.StartsWith("REPOCinema")) continue;
                 if ((l.transform.position - tv).sqrMagnitude > range * range) continue;
                 // dim again only if the game has since raised it
                 if (_dimmed.TryGetValue(l, out float original) && l.intensity <= original * DimFactor + 0.01f) continue;

@@ -17,7 +17,7 @@ namespace UnityEngine
         internal Transform() { }
 
         internal Transform parent { get; private set; }
-        internal Transform root => parent is null ? this : parent.root;
+        public Transform root => parent is null ? this : parent.root;
 
         public Vector3 localPosition { get => _pos; set => _pos = value; }
         public Quaternion localRotation { get => _rot; set => _rot = value; }
