@@ -29,6 +29,7 @@ static class Cinema
     public static readonly ulong OwnerId = ulong.Parse(CinemaOwner.OwnerSteamId);
     public const string Film = "https://203.0.113.7/film.mp4";
     public static string ConfigDir;
+    static bool _warm;
 
     /// <summary>Everything back to a fresh process: engine, room, Steam user, level, and the plugin's static state.</summary>
     public static void Reset()
@@ -58,6 +59,9 @@ static class Cinema
         Set(asm.GetType("REPOCinema.CinemaBackgroundLimit"), "_active", false);
         Set(typeof(CinemaWelcome), "_hostTitle", "");
         CinemaWorldObject.CinemaGain.Gain = 1f;
+        // The link check runs on a worker thread; its first run (thread pool, JIT) is made here, so
+        // the frames a test waits for it do not depend on a cold start.
+        if (!_warm) _warm = Task.Run(() => new CinemaUrlValidator(null).Validate(Film).Ok).Result;
         ConfigDir = Path.Combine(Path.GetTempPath(), "repocinema-tests", Guid.NewGuid().ToString("N"));
         Paths.ConfigPath = ConfigDir;
     }
