@@ -1078,6 +1078,7 @@ namespace REPOCinema
                 {
                     var titles = new List<string>();
                     var uris = new List<string>();
+                    _localError = "";
                     for (int i = 0; i < 3; i++)
                     {
                         // A row counts only when it has both a title and a link. Any row with an
