@@ -59,9 +59,9 @@ static class Cinema
         Set(asm.GetType("REPOCinema.CinemaBackgroundLimit"), "_active", false);
         Set(typeof(CinemaWelcome), "_hostTitle", "");
         CinemaWorldObject.CinemaGain.Gain = 1f;
-        // The link check runs on a worker thread; its first run (thread pool, JIT) is made here, so
-        // the frames a test waits for it do not depend on a cold start.
-        if (!_warm) _warm = Task.Run(() => new CinemaUrlValidator(null).Validate(Film).Ok).Result;
+        // The link check runs on a worker thread while the test's thread runs frames: enough pool
+        // threads, and a first run made here, keep the frames it takes independent of a cold start.
+        if (!_warm) _warm = ThreadPool.SetMinThreads(16, 16) && Task.Run(() => new CinemaUrlValidator(null).Validate(Film).Ok).Result;
         ConfigDir = Path.Combine(Path.GetTempPath(), "repocinema-tests", Guid.NewGuid().ToString("N"));
         Paths.ConfigPath = ConfigDir;
     }
