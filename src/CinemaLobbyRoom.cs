@@ -1027,8 +1027,9 @@ namespace REPOCinema
             // here.
             _doors.RemoveAll(d => d.T == null);    // doors die with their rooms
             // The truck door, its placement and the VIP broadcast run only in lobby, level or
-            // shop, with the host as owner, and never in the lobby menu.
-            bool lobby = ready && Net.HostIsOwner && !SemiFunc.RunIsLobbyMenu() &&
+            // shop, with the host as owner (the owner hosting counts before its first state), and
+            // never in the lobby menu.
+            bool lobby = ready && (Net.HostIsOwner || Net.CanControl) && !SemiFunc.RunIsLobbyMenu() &&
                          (SemiFunc.RunIsLobby() || SemiFunc.RunIsLevel() || SemiFunc.RunIsShop());
             if (!lobby) _truckAnchor = null;
             if (lobby && Net.CanControl && PlaceTruckDoorRequested) PlaceTruckDoorHere();
@@ -1161,6 +1162,7 @@ namespace REPOCinema
             var inv = System.Globalization.CultureInfo.InvariantCulture;
             // Invariant culture and the ", " separators match what ParseSpot reads.
             REPOCinemaPlugin.TruckDoorSpot.Value = string.Format(inv, "{0:0.00}, {1:0.00}, {2:0.00}, {3:0}", local.x, local.y, local.z, yaw);
+            _truckSpot = REPOCinemaPlugin.TruckDoorSpot.Value;   // the door here moves too
             _vipSentAt = 0;      // send with the next VIP broadcast right away
             REPOCinemaPlugin.Log.LogInfo("Truck door placed: " + REPOCinemaPlugin.TruckDoorSpot.Value);
         }
