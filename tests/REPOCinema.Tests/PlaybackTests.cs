@@ -136,9 +136,10 @@ public class PlaybackTests
         EngineDriver.Until(() => CinemaNetwork.Now >= playing.ReferenceTime + 3, 10);
         Assert.True(Player.isPlaying);
         // Drift over 0.75 s is corrected within a second; smaller drift is left alone.
+        var before = Player.time;
         Player.time += 0.5;
         EngineDriver.Seconds(1.1f);
-        Assert.Equal(playing.ExpectedPosition(CinemaNetwork.Now) + 0.5, Player.time, tolerance: 0.1);
+        Assert.Equal(before + 0.5 + 1.1, Player.time, tolerance: 0.05);
         Player.time += 2;
         EngineDriver.Seconds(1.1f);
         Assert.Equal(playing.ExpectedPosition(CinemaNetwork.Now), Player.time, tolerance: 0.1);
