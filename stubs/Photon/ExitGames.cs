@@ -20,7 +20,7 @@ namespace ExitGames.Client.Photon
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
         public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
-        public bool Reliability;
+        internal bool Reliability;
     }
 
     public class Hashtable : System.Collections.Hashtable { }

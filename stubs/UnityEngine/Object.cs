@@ -94,7 +94,7 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf => _active;
+        internal bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -221,7 +221,7 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public virtual bool isDone => true;
+        internal virtual bool isDone => true;
 
         // Engine: a coroutine that yields this operation blocks here, then resumes on the next frame.
         internal virtual void Wait() { }

@@ -117,7 +117,7 @@ namespace UnityEngine.Networking
 
         internal UnityWebRequestAsyncOperation(Task task) { _task = task; }
 
-        public override bool isDone => _task.IsCompleted;
+        internal override bool isDone => _task.IsCompleted;
 
         internal override void Wait() => _task.Wait();
     }

@@ -264,7 +264,7 @@ public class RoomsTests
         EngineDriver.Seconds(2);
         Assert.True(CinemaLobbyRoom.InCinema);
         Assert.InRange(Me.y, 396, 401);
-        Assert.False(door.gameObject.activeSelf);
+        Assert.False(door.gameObject.activeInHierarchy);
         var feed = Object.FindObjectsOfType<Camera>().Single(c => c.name == "LiveCam");
         Assert.Equal("REPOCinema_LiveCam", feed.targetTexture.name);
         Assert.Contains("NEW GUEST  Owner", Texts());
@@ -277,7 +277,7 @@ public class RoomsTests
         EngineDriver.Seconds(2);
         Assert.False(CinemaLobbyRoom.InCinema);
         Assert.Equal(Vector3.zero, Me);
-        Assert.True(door.gameObject.activeSelf);
+        Assert.True(door.gameObject.activeInHierarchy);
 
         Stand(door.position + new Vector3(2, 0, 0), 270);         // look at the door and press E
         Assert.Contains("[E]</b>  Scan your ticket", Cinema.Screen);
