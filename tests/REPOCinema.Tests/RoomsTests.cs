@@ -335,7 +335,8 @@ public class RoomsTests
     [Fact]
     public void HostSendsTheVipsPresentEvery3sAndAVipArrivingGetsTheGreetingAndFanfare()
     {
-        Owner("[Welcome]\nSpecialGuests = 76561198000000102=Co-Host; 76561198000000109=Ghost; " + Cinema.OwnerId + "=Boss\n" +
+        // Malformed parts of the list are skipped.
+        Owner("[Welcome]\nSpecialGuests = 76561198000000102=Co-Host; 76561198000000109=Ghost; =Nobody; 76561198000000102; " + Cinema.OwnerId + "=Boss\n" +
               "[WelcomeRoom]\nTruckDoorSpot = 0, 0, 4, 0\n", (2, "Bob"));
         EngineDriver.Seconds(6);
         var lists = Cinema.Sent(CinemaLobbyRoom.VipEvent).ToList();
