@@ -38,7 +38,8 @@ static class Cinema
         PhotonDriver.Reset();
         SteamDriver.Reset();
         GameDriver.Reset();
-        UnityWebRequest.Handler = null;
+        // No request leaves the process: a test that needs a web server plays it with Serve.
+        UnityWebRequest.Handler = new Server(_ => throw new HttpRequestException("no server in tests"));
         ManualLogSource.Echo = false;
         ManualLogSource.Lines.Clear();
         var asm = typeof(REPOCinemaPlugin).Assembly;
