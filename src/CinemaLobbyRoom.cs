@@ -2465,7 +2465,7 @@ namespace REPOCinema
         }
 
         // strip rich-text brackets from names and lines
-        private static string Clean(string s)
+        internal static string Clean(string s)
         {
             // Removing < and > stops a name from opening or closing rich-text tags in TextMesh
             // text.

@@ -43,15 +43,13 @@ namespace REPOCinema
             if (code != CinemaLobbyRoom.VipEvent || !Net.HostIsOwner || PhotonNetwork.MasterClient == null ||
                 sender != PhotonNetwork.MasterClient.ActorNumber) return;
             string rows = data is object[] pack && pack.Length > 0 ? pack[0] as string : data as string;
-            string me = Clean(PhotonNetwork.LocalPlayer?.NickName).Replace("|", "");
+            string me = CinemaLobbyRoom.Clean(PhotonNetwork.LocalPlayer?.NickName).Replace("|", "");
             _hostTitle = "";
             foreach (string row in (rows ?? "").Split('\n'))
             {
                 string[] f = row.Split('|');
-                if (f.Length == 2 && f[0].Length > 0 && Clean(f[0]) == me) _hostTitle = Clean(f[1]);
+                if (f.Length == 2 && f[0].Length > 0 && CinemaLobbyRoom.Clean(f[0]) == me) _hostTitle = CinemaLobbyRoom.Clean(f[1]);
             }
         }
-
-        private static string Clean(string s) => (s ?? "").Replace("<", "").Replace(">", "").Trim();
     }
 }
