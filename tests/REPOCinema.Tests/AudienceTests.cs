@@ -17,13 +17,8 @@ public class AudienceTests
     {
         Cinema.Reset();
         Cinema.Start(2, 1, "Level", more.Prepend((1, "Host")).ToArray());
-        Cinema.Serve(_ => Cinema.Video());
-        Cinema.FromHost(Film());
-        Assert.True(EngineDriver.Until(() => Cinema.Playback.ContentShowing, 30));
+        Cinema.Watch();
     }
-
-    static CinemaState Film() =>
-        CinemaCommands.Move(CinemaCommands.Load(new CinemaState(), Cinema.Film, PhotonNetwork.Time, 0), 0, 0, 4, 180);
 
     static object[] Payloads(byte code) => Cinema.Sent(code).Select(e => e.Content).ToArray();
 
@@ -60,7 +55,7 @@ public class AudienceTests
         // quiz buttons while a quiz is open, one answer only.
         Cinema.Click("GG");
         Assert.Equal(new object[] { (byte)3 }, Payloads(CinemaNetwork.ReactionEvent));
-        var vote = CinemaCommands.StartVote(Film(), new[] { "Alpha", "Beta" }, PhotonNetwork.Time, 30);
+        var vote = CinemaCommands.StartVote(Cinema.FilmState(), new[] { "Alpha", "Beta" }, PhotonNetwork.Time, 30);
         Cinema.FromHost(vote);
         Assert.DoesNotContain("GG", EngineDriver.ScreenTexts);
         Cinema.Click("2. Beta  (0)");
@@ -207,7 +202,7 @@ public class AudienceTests
         GameDriver.ChatActive = true;
         Press(KeyCode.Alpha1);
         GameDriver.ChatActive = false;
-        var vote = CinemaCommands.StartVote(Film(), new[] { "Alpha", "Beta" }, PhotonNetwork.Time, 30);
+        var vote = CinemaCommands.StartVote(Cinema.FilmState(), new[] { "Alpha", "Beta" }, PhotonNetwork.Time, 30);
         Cinema.FromHost(vote);
         Press(KeyCode.Alpha3);                  // no third film
         Press(KeyCode.RightBracket);
@@ -229,7 +224,7 @@ public class AudienceTests
     public void OthersReactionsKeepTheHalfSecondLimitAndTheSwitches()
     {
         Watching((3, "Bob"));
-        var noRain = CinemaCommands.SetFeature(Film(), CinemaFeature.EmojiRain, false);
+        var noRain = CinemaCommands.SetFeature(Cinema.FilmState(), CinemaFeature.EmojiRain, false);
         Cinema.FromHost(noRain);
         void From(int actor, int r, float wait) { PhotonDriver.Deliver(CinemaNetwork.ReactionEvent, (byte)r, actor); EngineDriver.Seconds(wait); }
         From(3, 2, 0.2f);

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Photon.Pun;
@@ -36,16 +35,18 @@ public class CameraTests
     /// <summary>A player joining the owner's lobby (the welcome room off, so the player stays in the level).</summary>
     static void StartViewer(string cfg = "", params (int, string)[] more)
     {
-        Directory.CreateDirectory(Cinema.ConfigDir);
-        File.WriteAllText(Path.Combine(Cinema.ConfigDir, REPOCinemaPlugin.Guid + ".cfg"), "[WelcomeRoom]\nEnabled = false\n" + cfg);
+        Cinema.Settings("[WelcomeRoom]\nEnabled = false\n" + cfg);
         Cinema.Start(2, 1, others: more.Prepend((1, "Host")).ToArray());
     }
 
     static void Showing(CinemaState s = null)
     {
-        Cinema.Serve(_ => Cinema.Video());
-        Cinema.FromHost(s ?? CinemaCommands.Load(CinemaCommands.Move(new CinemaState { Revision = 1 }, 0, 0, 4, 0), Cinema.Film, PhotonNetwork.Time, 0));
-        Assert.True(EngineDriver.Until(() => Cinema.Playback.ContentShowing == (s == null), 60));
+        if (s == null) Cinema.Watch(yaw: 0);
+        else
+        {
+            Cinema.FromHost(s);
+            Assert.True(EngineDriver.Until(() => !Cinema.Playback.ContentShowing, 60));
+        }
         EngineDriver.Frame();
     }
 

@@ -100,7 +100,15 @@ static class Cinema
     public static CinemaPlayback Playback => Find<CinemaPlayback>();
     public static string Screen => EngineDriver.ScreenText;
     public static string Log => string.Join("\n", ManualLogSource.Lines);
-    public static string Cfg => File.ReadAllText(Path.Combine(ConfigDir, REPOCinemaPlugin.Guid + ".cfg"));
+    static string CfgPath => Path.Combine(ConfigDir, REPOCinemaPlugin.Guid + ".cfg");
+    public static string Cfg => File.ReadAllText(CfgPath);
+
+    /// <summary>Writes the .cfg file before the start, as a user would have left it.</summary>
+    public static void Settings(string cfg)
+    {
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(CfgPath, cfg);
+    }
 
     /// <summary>The states this client published to the others.</summary>
     public static List<CinemaState> Published => PhotonDriver.Outbox.Where(e => e.Code == CinemaNetwork.StateEvent)
@@ -137,6 +145,26 @@ static class Cinema
     }
 
     public static void Type(string field, string text) { EngineDriver.Type(field, text); EngineDriver.Frame(); }
+
+    /// <summary>The owner types a link into the panel and presses Load.</summary>
+    public static void LoadLink(string url)
+    {
+        Panel("Playback");
+        Type("REPOCinemaUrl", url);
+        Click("Load");
+    }
+
+    /// <summary>A host's state with the TV placed 4 m ahead and the film loaded.</summary>
+    public static CinemaState FilmState(float yaw = 180) =>
+        CinemaCommands.Load(CinemaCommands.Move(new CinemaState(), 0, 0, 4, yaw), Film, CinemaNetwork.Now, 0);
+
+    /// <summary>A viewer gets the host's film and waits until its TV shows it.</summary>
+    public static void Watch(float yaw = 180)
+    {
+        Serve(_ => Video());
+        FromHost(FilmState(yaw));
+        Assert.True(EngineDriver.Until(() => Playback.ContentShowing, 60), Playback.Status);
+    }
 
     /// <summary>Opens the host panel on a section.</summary>
     public static void Panel(string section)

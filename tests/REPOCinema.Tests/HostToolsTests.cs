@@ -23,9 +23,7 @@ public class HostToolsTests
     static void ShowFilm()
     {
         Cinema.Serve(_ => Cinema.Video());
-        Cinema.Panel("Playback");
-        Cinema.Type("REPOCinemaUrl", Cinema.Film);
-        Cinema.Click("Load");
+        Cinema.LoadLink(Cinema.Film);
         Assert.True(EngineDriver.Until(() => Cinema.Playback.ContentShowing, 60), Cinema.Playback.Status);
         Cinema.Press(KeyCode.Insert);
     }
@@ -95,10 +93,8 @@ public class HostToolsTests
     public void ViewersSpotlightFollowsTheHostsAvatarNotTheirOwn()
     {
         Cinema.Reset();
-        Cinema.Serve(_ => Cinema.Video());
         Cinema.Start(local: 2, master: 1, others: (1, "Host"));
-        Cinema.FromHost(CinemaCommands.Load(CinemaCommands.Move(new CinemaState(), 0, 0, 4, 180), Cinema.Film, CinemaNetwork.Now, 0));
-        Assert.True(EngineDriver.Until(() => Cinema.Playback.ContentShowing, 60));
+        Cinema.Watch();
         EngineDriver.Seconds(3);
         var at = Lamp("REPOCinema_Spotlight").transform.position;
         Assert.True(Vector3.Distance(new Vector3(1, 5, 2), at) < 0.05f, at.ToString());

@@ -12,14 +12,6 @@ public class PlaybackTests
 {
     static VideoPlayer Player => Cinema.Find<VideoPlayer>();
 
-    /// <summary>The owner types a link into the panel and presses Load.</summary>
-    static void Load(string url)
-    {
-        Cinema.Panel("Playback");
-        Cinema.Type("REPOCinemaUrl", url);
-        Cinema.Click("Load");
-    }
-
     static string Settle() =>
         EngineDriver.Until(() => Cinema.Playback.Status == "Error" || Cinema.Playback.Status.StartsWith("Starting"), 10)
             ? Cinema.Playback.Status == "Error" ? Cinema.Playback.Error : "ok" : "timeout";
@@ -30,7 +22,7 @@ public class PlaybackTests
         Cinema.Reset();
         var seen = Cinema.Serve(_ => Cinema.Video());
         Cinema.StartAsOwner();
-        Load(Cinema.Film);
+        Cinema.LoadLink(Cinema.Film);
 
         var s = Cinema.Published.Last();
         Assert.Equal(Cinema.Film, s.Url);
@@ -58,7 +50,7 @@ public class PlaybackTests
     {
         Cinema.Reset();
         Cinema.StartAsOwner();
-        Load("https://youtu.be/abc");
+        Cinema.LoadLink("https://youtu.be/abc");
         Assert.Contains("<color=#ff6060>This looks like a web page", Cinema.Screen);
         Assert.Empty(Cinema.Published);
         Assert.Null(Cinema.Find<CinemaWorldObject>());
@@ -83,7 +75,7 @@ public class PlaybackTests
             return Cinema.Video();
         });
         Cinema.StartAsOwner();
-        string Try(string path) { Load("https://203.0.113.7" + path); return Settle(); }
+        string Try(string path) { Cinema.LoadLink("https://203.0.113.7" + path); return Settle(); }
 
         Assert.Equal("ok", Try("/moved.mp4"));
         Assert.Equal("Private, loopback or reserved addresses are not allowed.", Try("/private.mp4"));
@@ -114,7 +106,7 @@ public class PlaybackTests
         Cinema.Reset();
         Cinema.Serve(_ => Cinema.Video());
         Cinema.StartAsOwner();
-        Load(Cinema.Film);
+        Cinema.LoadLink(Cinema.Film);
         var start = Cinema.Published.Last().ReferenceTime;
         EngineDriver.Until(() => CinemaNetwork.Now >= start + 20, 40);
 
@@ -157,7 +149,7 @@ public class PlaybackTests
         Cinema.Reset();
         Cinema.Serve(_ => Cinema.Video());
         Cinema.StartAsOwner();
-        Load(Cinema.Film);
+        Cinema.LoadLink(Cinema.Film);
         Assert.Equal("ok", Settle());
         EngineDriver.LoadScene("Level2");
         EngineDriver.Frame();

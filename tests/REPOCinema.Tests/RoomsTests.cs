@@ -20,7 +20,7 @@ public class RoomsTests
     {
         Cinema.Reset();
         Directory.CreateDirectory(CinemaLobbyRoom.Folder);
-        File.WriteAllText(Path.Combine(Cinema.ConfigDir, REPOCinemaPlugin.Guid + ".cfg"), cfg);
+        Cinema.Settings(cfg);
     }
 
     /// <summary>A viewer (actor 2, "Ann") in the owner's room; the owner's state arrives.</summary>

@@ -280,8 +280,7 @@ public class ShowTests
     static CinemaState HostLoads()
     {
         Host("Playback");
-        Cinema.Type("REPOCinemaUrl", Cinema.Film);
-        Cinema.Click("Load");
+        Cinema.LoadLink(Cinema.Film);
         return Last;
     }
 
@@ -291,9 +290,7 @@ public class ShowTests
         Cinema.Reset();
         Cinema.Serve(_ => Cinema.Video());
         Cinema.Start(local: 2, master: 1, others: (1, "Host"));
-        if (!film) return;
-        Cinema.FromHost(CinemaCommands.Load(CinemaCommands.Move(new CinemaState { Revision = 1 }, 0, 0, 4, 180), Cinema.Film, CinemaNetwork.Now, 0));
-        Assert.True(EngineDriver.Until(() => Cinema.Playback.ContentShowing, 30));
+        if (film) Cinema.Watch();
     }
 
     /// <summary>The viewer's state with every overlay running.</summary>

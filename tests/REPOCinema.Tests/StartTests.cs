@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -11,9 +10,7 @@ public class StartTests
     public void LoaderStartBindsSettingsAndWiresOneHiddenObject()
     {
         Cinema.Reset();
-        Directory.CreateDirectory(Cinema.ConfigDir);
-        File.WriteAllText(Path.Combine(Cinema.ConfigDir, REPOCinemaPlugin.Guid + ".cfg"),
-            "[Audio]\nVolume = 9\n[Stream]\nHeight = 1000\n[WelcomeRoom]\nTruckDoor = -1.3,1.8,90\n");
+        Cinema.Settings("[Audio]\nVolume = 9\n[Stream]\nHeight = 1000\n[WelcomeRoom]\nTruckDoor = -1.3,1.8,90\n");
         Cinema.Start();
 
         var cfg = Cinema.Cfg;
