@@ -33,6 +33,7 @@ namespace REPOCinema
         private Quaternion _returnRot;
         private float _enteredAt;
         private bool _exiting;
+        private bool _previewing;
         private float _fade;                      // 1 = black
         private AudioSource _music;
         private AudioClip _clip;
@@ -1595,7 +1596,7 @@ namespace REPOCinema
                          GameDirector.instance != null && GameDirector.instance.currentState == GameDirector.gameState.Main;
             // While the cinema is open, the welcome room logic doesn't run.
             if (UpdateDoors(ready)) return;
-            if (!REPOCinemaPlugin.WelcomeRoomEnabled.Value && !PreviewRequested)
+            if (!REPOCinemaPlugin.WelcomeRoomEnabled.Value && !PreviewRequested && !(Inside && _previewing))
             {
                 if (Inside && !_exiting) StartCoroutine(Exit());
                 return;
@@ -1628,8 +1629,8 @@ namespace REPOCinema
             _spawnedFor = ready ? _spawnedFor + Time.deltaTime : 0f;
             if (PreviewRequested && ready)
             {
-                PreviewRequested = false;
                 Enter(avatar);
+                PreviewRequested = false;
                 return;
             }
             string room = PhotonNetwork.CurrentRoom?.Name ?? "";
@@ -1688,6 +1689,7 @@ namespace REPOCinema
             Build(_returnPos + Vector3.up * Lift, Quaternion.Euler(0, _returnRot.eulerAngles.y, 0));
             Teleport(RoomSpawn(), _root.transform.rotation);
             Inside = true;
+            _previewing = PreviewRequested;
             _exiting = false;
             _enteredAt = Time.time;
             // The screen starts black and fades in over 1.2 s.

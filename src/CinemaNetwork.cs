@@ -124,6 +124,7 @@ public class CinemaNetwork : MonoBehaviour, IOnEventCallback, IInRoomCallbacks, 
         if (InRoom && !IsHost && Gate.Current == null && !_requested)
         {
             _requested = true;
+            _retryAt = Time.unscaledTime + 5f;
             PhotonNetwork.RaiseEvent(RequestStateEvent, null,
                 new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                 SendOptions.SendReliable);

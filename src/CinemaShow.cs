@@ -41,6 +41,7 @@ namespace REPOCinema
         private float _winnerUntil;
         private string[] _lastTitles = new string[0];
         private int[] _lastCounts = new int[0];
+        private double _lastVoteEnds;
 
         // reactions
         private readonly Dictionary<int, float> _lastFrom = new Dictionary<int, float>();
@@ -223,7 +224,7 @@ namespace REPOCinema
 
         private void UpdateLights(CinemaState s)
         {
-            bool dim = s != null && s.DimLights && Playback.ContentShowing && Playback.TvTransform != null;
+            bool dim = s != null && s.DimLights && s.Status == PlaybackStatus.Playing && Playback.ContentShowing && Playback.TvTransform != null;
             // Restoring as soon as any dim condition fails means stopping, pausing the content,
             // hiding the TV or turning DimLights off all bring the lights back; clearing the list
             // forces a fresh scan next time.
@@ -322,9 +323,11 @@ namespace REPOCinema
         private void TrackVoteResult(CinemaState s)
         {
             var titles = s?.VoteTitles ?? new string[0];
-            // The poll has just ended when titles go from present to empty; the last counts seen
-            // pick the banner winner, ties going to the earliest option.
-            if (titles.Length == 0 && _lastTitles.Length > 0 && _lastCounts.Length == _lastTitles.Length)
+            // The poll has just ended when titles go from present to empty at or after its deadline
+            // (a cancelled poll ends before it and shows no banner); the last counts seen pick the
+            // banner winner, ties going to the earliest option.
+            if (titles.Length == 0 && _lastTitles.Length > 0 && _lastCounts.Length == _lastTitles.Length
+                && CinemaNetwork.Now >= _lastVoteEnds)
             {
                 int win = 0;
                 for (int i = 1; i < _lastCounts.Length; i++) if (_lastCounts[i] > _lastCounts[win]) win = i;
@@ -334,6 +337,7 @@ namespace REPOCinema
             // Tracked every frame so the end of a poll can be detected on any client, host or not.
             _lastTitles = titles;
             _lastCounts = s?.VoteCounts ?? new int[0];
+            _lastVoteEnds = s?.VoteEnds ?? 0;
         }
 
         // ---------- reactions ----------

@@ -147,6 +147,7 @@ public class AudienceTests
         Assert.Equal(2, Cinema.Net.Current.VoteTitles.Length);
         Cinema.Click("Cancel vote");
         Assert.Empty(Cinema.Net.Current.VoteTitles);
+        Assert.DoesNotContain("Winner", Cinema.Screen);
         EngineDriver.Seconds(31);
         Assert.Equal(LinkA, Cinema.Net.Current.Url);
         Assert.Single(ManualLogSource.Lines, l => l.Contains("Vote ended"));

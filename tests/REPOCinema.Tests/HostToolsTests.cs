@@ -66,6 +66,11 @@ public class HostToolsTests
         EngineDriver.Seconds(1);
         Assert.Equal(0.3f, Lamp("LevelLamp").intensity, 3);
         Cinema.Panel("Playback");
+        Cinema.Click("Pause");
+        Assert.Equal(2f, Lamp("LevelLamp").intensity);
+        Cinema.Click("Play");
+        EngineDriver.Seconds(1);
+        Assert.Equal(0.3f, Lamp("LevelLamp").intensity, 3);
         Cinema.Click("Stop");
         Assert.Equal(2f, Lamp("LevelLamp").intensity);
         Assert.Equal(1f, edge.intensity);

@@ -160,8 +160,10 @@ public class RoomsTests
         Assert.Contains("Welcome room: leaving to the truck.", Cinema.Log);
 
         Cinema.Panel("People");
+        Cinema.Click(" Welcome room for modded players joining the lobby");   // off: Preview still stays
         Cinema.Click("Preview");
         Cinema.Press(KeyCode.Insert);
+        EngineDriver.Seconds(2);
         Stand(Named("Door_CINEMA ROOM").position);
         EngineDriver.Seconds(4);
         Assert.True(CinemaLobbyRoom.InCinema);

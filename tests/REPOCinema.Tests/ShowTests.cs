@@ -175,6 +175,7 @@ public class ShowTests
         Assert.Contains("[2]  1986  (correct)", Cinema.Screen);
         Assert.Contains("Leaderboard</color>\nAnn  1", Cinema.Screen);
         var tallied = CinemaCommands.SetVoteCounts(s, new[] { 1, 2 });
+        tallied.VoteEnds = CinemaNetwork.Now;                  // the poll's deadline passes
         Cinema.FromHost(tallied);
         Cinema.FromHost(CinemaCommands.EndVote(tallied));
         Assert.Contains("<color=#FFD700>Winner:</color> Heat", Cinema.Screen);

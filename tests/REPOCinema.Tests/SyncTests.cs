@@ -18,6 +18,8 @@ public class SyncTests
         Cinema.Start(2, 1, "Level", (1, "Host"), (3, "Other"));
         var ask = Cinema.Sent(CinemaNetwork.RequestStateEvent).Single();
         Assert.Equal(ReceiverGroup.MasterClient, ask.Receivers);
+        EngineDriver.Seconds(6);                                // unanswered: asked again
+        Assert.Equal(2, Cinema.Sent(CinemaNetwork.RequestStateEvent).Count());
 
         // Another player's state is refused; the master's is applied and builds the TV.
         var foreign = Placed(4);
@@ -32,6 +34,8 @@ public class SyncTests
         Cinema.FromHost(new CinemaState { Revision = 4 });
         Assert.Equal(5, Cinema.Net.Gate.Current.Revision);
         Assert.NotNull(Cinema.Find<CinemaWorldObject>());
+        EngineDriver.Seconds(6);                                // answered: no more asking
+        Assert.Equal(2, Cinema.Sent(CinemaNetwork.RequestStateEvent).Count());
 
         // A new master resets the cinema on every client.
         PhotonDriver.SwitchMaster(3);
