@@ -16,7 +16,7 @@ namespace REPOCinema
 
         private int _stagingW, _stagingH;
         private byte[] _last;
-        private int _lastW, _lastH;
+        private int _lastX, _lastY, _lastW, _lastH;
 
         private const int DXGI_ERROR_WAIT_TIMEOUT = unchecked((int)0x887A0027);
 
@@ -113,7 +113,7 @@ namespace REPOCinema
                 // stalls waiting on desktop updates.
                 var hr = Fn<AcquireNextFrameFn>(_dup, 8)(_dup, 0, info, out var frame);
                 if (hr == DXGI_ERROR_WAIT_TIMEOUT)
-                    return _last != null && _lastW == outW && _lastH == outH ? (bgra = _last) != null : false;
+                    return _last != null && _lastX == left && _lastY == top && _lastW == outW && _lastH == outH ? (bgra = _last) != null : false;
                 Check(hr, "AcquireNextFrame");
 
                 D3D11_MAPPED_SUBRESOURCE mapped;
@@ -158,6 +158,8 @@ namespace REPOCinema
                     // copied one at a time into a tightly packed buffer.
                     for (var row = 0; row < outH; row++)
                         Marshal.Copy(mapped.pData + (int)(row * mapped.RowPitch), _last, row * rowBytes, rowBytes);
+                    _lastX = left;
+                    _lastY = top;
                     _lastW = outW;
                     _lastH = outH;
                 }

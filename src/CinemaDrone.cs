@@ -269,8 +269,16 @@ namespace REPOCinema
             {
                 _playing = !_playing;
                 _playT = 0f;
-                // Playback forces free mode so orbit or follow does not fight the path.
+                // Playback forces free mode so orbit or follow does not fight the path. Stopping
+                // it takes free flight from the pose reached, as the end of the path does.
                 if (_playing) _mode = Mode.Free;
+                else
+                {
+                    SetMode(Mode.Free);
+                    float z = _cam.transform.eulerAngles.z;
+                    _roll = z > 180f ? z - 360f : z;
+                    _targetFov = _fov;
+                }
             }
             if (Input.GetKeyDown(KeyCode.R))
             {

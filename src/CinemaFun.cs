@@ -43,6 +43,7 @@ namespace REPOCinema
         /// </summary>
         int _quizCorrect = -1;
         int _myAnswer = -1;
+        double _myAnswerEnds;
         double _revealedAt;
 
         /// <summary>
@@ -192,6 +193,9 @@ namespace REPOCinema
             // QuizActive is static so other components can see whether keys are taken by a quiz.
             QuizActive = s != null && s.Has(CFun.Quiz) && s.QuizQuestion.Length > 0;
             if (!QuizActive) { _myAnswer = -1; return; }
+            // An answer belongs to the quiz it was given in: a new quiz asked while the last one's
+            // reveal still shows has another deadline and takes a new answer.
+            if (s.QuizEnds != _myAnswerEnds) _myAnswer = -1;
 
             // Number keys answer only while the quiz is open, no answer is made yet, and neither
             // the panel nor chat is taking input.
@@ -235,6 +239,7 @@ namespace REPOCinema
             // at most one byte per quiz from here.
             if (!QuizOpen || _myAnswer >= 0 || i < 0 || i >= s.QuizAnswers.Length) return;
             _myAnswer = i;
+            _myAnswerEnds = s.QuizEnds;
             Net.SendToHost(QuizEvent, (byte)i);
         }
 

@@ -1040,6 +1040,9 @@ namespace REPOCinema
             {
                 if (!lobby || _cinema == null)
                 {
+                    // While the level stays (the host is no longer the owner), the player walks
+                    // back to the truck as through its door.
+                    if (ready) { GoTruck(); return false; }
                     // DontDestroyOnLoad keeps the cinema through scene loads, so it has to be
                     // closed here when its level goes away. The fade is reset because no move will
                     // finish it.
@@ -2204,8 +2207,8 @@ namespace REPOCinema
                 }
             }
             if (_clip == null || _music == null || _exiting) yield break;
-            // Music that is already playing isn't restarted.
-            if (_music.isPlaying) yield break;
+            // Music that is already playing isn't restarted; a newly received clip replaces it.
+            if (_music.isPlaying && _music.clip == _clip) yield break;
             _music.clip = _clip;
             _music.mute = REPOCinemaPlugin.WelcomeRoomMuted.Value;
             _music.volume = 0;
@@ -2435,10 +2438,11 @@ namespace REPOCinema
             return m;
         }
 
-        // unlit colour, or an emissive Standard material when no unlit shader is found
+        // unlit colour (a shader with a colour tint), or an emissive Standard material when no
+        // such shader is found
         private static Material Glow(Color c)
         {
-            foreach (string shader in new[] { "Unlit/Texture", "UI/Default", "Sprites/Default" })
+            foreach (string shader in new[] { "UI/Default", "Sprites/Default" })
             {
                 Shader s = Shader.Find(shader);
                 if (s != null) return new Material(s) { color = c };

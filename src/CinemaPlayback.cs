@@ -62,11 +62,12 @@ namespace REPOCinema
             {
                 Unload(); SetStatus("Stopped"); return;
             }
-            // The same URL reuses the loaded player and only resyncs. Reloading would restart
-            // preparation and show a blank screen.
-            if (s.Url != _preparedUrl)
+            // The same URL reuses the loaded player, or the load still running, and only resyncs.
+            // Reloading would restart preparation and show a blank screen.
+            if (s.Url != _preparedUrl && (_load == null || s.Url != _loadingUrl))
             {
                 Unload();
+                _loadingUrl = s.Url;
                 _load = StartCoroutine(LoadRoutine(s.Url));
             }
             else Sync(force: true);
@@ -294,6 +295,7 @@ namespace REPOCinema
         }
         private UnityWebRequest _req;
         private Coroutine _load;
+        private string _loadingUrl;
 
         // ---------------- per-frame ----------------
 

@@ -427,14 +427,14 @@ namespace REPOCinema
         {
             if (!CanCommand)
             {
-                // Losing authority removes the remote at once.
-                if (_remote != null) Destroy(_remote);
+                // Losing authority removes the remote at once, with the materials built for it.
+                if (_remote != null) { foreach (var r in _remote.GetComponentsInChildren<Renderer>()) Destroy(r.sharedMaterial); Destroy(_remote); }
                 return;
             }
 
             if (!Typing && Input.GetKeyDown(REPOCinemaPlugin.RemoteKey.Value))
             {
-                if (_remote != null) { Destroy(_remote); _remote = null; }
+                if (_remote != null) { foreach (var r in _remote.GetComponentsInChildren<Renderer>()) Destroy(r.sharedMaterial); Destroy(_remote); _remote = null; }
                 else BuildRemote();
             }
 

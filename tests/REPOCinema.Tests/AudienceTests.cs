@@ -211,14 +211,19 @@ public class AudienceTests
         Cinema.FromHost(quiz);
         Press(KeyCode.Keypad2);
         Press(KeyCode.Alpha1);                  // one answer only
-        var noReactions = CinemaCommands.SetFeature(CinemaCommands.EndQuiz(quiz), CinemaFeature.Reactions, false);
+        var reveal = CinemaCommands.RevealQuiz(quiz, 1, new string[0]);
+        Cinema.FromHost(reveal);
+        var again = CinemaCommands.StartQuiz(reveal, "Again?", new[] { "Yes", "No" }, PhotonNetwork.Time, 5);
+        Cinema.FromHost(again);
+        Press(KeyCode.Alpha1);                  // a new quiz during the reveal takes a new answer
+        var noReactions = CinemaCommands.SetFeature(CinemaCommands.EndQuiz(again), CinemaFeature.Reactions, false);
         Cinema.FromHost(noReactions);
         Press(KeyCode.Alpha1);
         Cinema.FromHost(CinemaCommands.Stop(CinemaCommands.SetFeature(noReactions, CinemaFeature.Reactions, true), PhotonNetwork.Time));
         Press(KeyCode.Alpha1);
         Assert.Empty(Cinema.Sent(CinemaNetwork.ReactionEvent));
         Assert.Equal(new object[] { (byte)1 }, Payloads(CinemaNetwork.VoteEvent));
-        Assert.Equal(new object[] { (byte)1 }, Payloads(CinemaFun.QuizEvent));
+        Assert.Equal(new object[] { (byte)1, (byte)0 }, Payloads(CinemaFun.QuizEvent));
     }
 
     [Fact]

@@ -22,7 +22,10 @@ public class PlaybackTests
         Cinema.Reset();
         var seen = Cinema.Serve(_ => Cinema.Video());
         Cinema.StartAsOwner();
-        Cinema.LoadLink(Cinema.Film);
+        Cinema.Panel("Playback");
+        Cinema.Type("REPOCinemaUrl", Cinema.Film);
+        EngineDriver.ClickGui("Load");
+        EngineDriver.Frame();
 
         var s = Cinema.Published.Last();
         Assert.Equal(Cinema.Film, s.Url);
@@ -33,6 +36,12 @@ public class PlaybackTests
         Assert.Equal(10, s.ReferenceTime - CinemaNetwork.Now, tolerance: 0.1);
         Assert.NotNull(Cinema.Find<CinemaWorldObject>());
 
+        // States for the same link that come while it is checked and prepared leave the load going.
+        for (int i = 0; i < 30 && !Cinema.Playback.ContentShowing; i++)
+        {
+            Cinema.Net.Publish(CinemaCommands.ShowTitle(Cinema.Net.Current, "", CinemaNetwork.Now));
+            EngineDriver.Frame();
+        }
         Assert.Equal("ok", Settle());
         Assert.Equal(HttpMethod.Head, seen.Single().Method);
         EngineDriver.Frames(2);

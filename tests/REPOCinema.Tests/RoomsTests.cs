@@ -194,7 +194,9 @@ public class RoomsTests
         Assert.Equal(0xFF, ((byte[])chunks[0][3])[0]);            // JPEG
 
         Viewer("");
+        Music("music.wav", 1000);                                 // the viewer's own music plays until the host's comes
         EngineDriver.Seconds(1);
+        Assert.EndsWith("music.wav", Object.FindObjectsOfType<AudioSource>().Single(a => a.isPlaying).clip.name);
         foreach (var c in chunks) PhotonDriver.Deliver(CinemaLobbyRoom.AssetEvent, c, 1);
         EngineDriver.Frames(3);
         Assert.Equal(11, Cinema.Sent(CinemaLobbyRoom.AssetAckEvent).Count(e => e.TargetActors.SequenceEqual(new[] { 1 })));
@@ -288,6 +290,10 @@ public class RoomsTests
         Assert.True(CinemaLobbyRoom.InCinema);
         Stand(Cinema400 + new Vector3(12, 0.2f, 0));
         Assert.Contains("TOP VIEWERS\n1. Owner  x2", Texts());
+        PhotonDriver.SwitchMaster(2);                               // Bob hosts: back at the truck
+        EngineDriver.Frames(2);
+        Assert.False(CinemaLobbyRoom.InCinema);
+        Assert.Equal(Vector3.zero, Me);
     }
 
     [Fact]
