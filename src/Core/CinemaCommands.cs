@@ -93,7 +93,7 @@ public static class CinemaCommands
         var n = Next(s);
         // At most 8 helpers are kept; the array is always copied so later changes to the caller's
         // array do not reach the state.
-        n.Helpers = steamIds.Length > 8 ? steamIds[..8] : (string[])steamIds.Clone();
+        n.Helpers = steamIds.Length > CinemaState.MaxHelpers ? steamIds[..CinemaState.MaxHelpers] : (string[])steamIds.Clone();
         return n;
     }
 
@@ -101,13 +101,13 @@ public static class CinemaCommands
     {
         var n = Next(s);
         // Extra titles past three are dropped; fewer than three gives a shorter vote.
-        var count = Math.Min(titles.Length, 3);
+        var count = Math.Min(titles.Length, CinemaState.MaxVoteOptions);
         n.VoteTitles = new string[count];
         for (var i = 0; i < count; i++)
         {
             // Titles are cleaned like Clean with a cap of 32, and null becomes an empty title.
             var t = (titles[i] ?? "").Replace("<", "").Replace(">", "").Trim();
-            n.VoteTitles[i] = t.Length > 32 ? t[..32] : t;
+            n.VoteTitles[i] = t.Length > CinemaState.MaxTitle ? t[..CinemaState.MaxTitle] : t;
         }
         n.VoteCounts = new int[count];
         n.VoteEnds = now + seconds;
@@ -139,7 +139,7 @@ public static class CinemaCommands
 
     // Minimal sanitiser for all host-typed text: strips angle brackets,
     // trims, and caps the result at max characters.
-    public static string Clean(string text, int max = 120)
+    public static string Clean(string text, int max = CinemaState.MaxLine)
     {
         var t = (text ?? "").Replace("<", "").Replace(">", "").Trim();
         return t.Length > max ? t[..max] : t;
@@ -193,21 +193,21 @@ public static class CinemaCommands
         if (s.IntermissionUntil <= 0) return s;
         // Resume with the link control's 2s buffer. The elapsed pause time
         // is covered by Play, which continues from MediaPosition.
-        var n2 = Play(s, now, 2);
+        var n = Play(s, now, 2);
         // Play refuses when nothing is loaded or a stream is live; the intermission must still be
         // cleared then.
-        if (ReferenceEquals(n2, s)) n2 = Next(s);
-        n2.IntermissionUntil = 0;
-        return n2;
+        if (ReferenceEquals(n, s)) n = Next(s);
+        n.IntermissionUntil = 0;
+        return n;
     }
 
-    // ---- Engagement (V0.5) -------------------------------------------------
+    // ---- Engagement -------------------------------------------------------
 
     // Replaces the ticker outright.
     public static CinemaState Announce(CinemaState s, string text, double now, double seconds)
     {
         var n = Next(s);
-        n.Announcement = Clean(text, 120);
+        n.Announcement = Clean(text, CinemaState.MaxLine);
         n.AnnounceUntil = now + seconds;
         return n;
     }
@@ -215,8 +215,8 @@ public static class CinemaCommands
     public static CinemaState StartQuiz(CinemaState s, string question, string[] answers, double now, double seconds)
     {
         var v = Next(s);
-        v.QuizQuestion = Clean(question, 120);
-        var n = Math.Min(answers.Length, 3);
+        v.QuizQuestion = Clean(question, CinemaState.MaxLine);
+        var n = Math.Min(answers.Length, CinemaState.MaxVoteOptions);
         v.QuizAnswers = new string[n];
         for (var i = 0; i < n; i++) v.QuizAnswers[i] = Clean(answers[i], 32);
         v.QuizEnds = now + seconds;
@@ -231,7 +231,7 @@ public static class CinemaCommands
         // -1.
         v.QuizReveal = Math.Max(-1, Math.Min(correct, s.QuizAnswers.Length - 1));
         // Only the top five leaderboard lines are kept, each capped at 64 characters.
-        var n = Math.Min(leaderboard.Length, 5);
+        var n = Math.Min(leaderboard.Length, CinemaState.MaxBoard);
         v.Leaderboard = new string[n];
         for (var i = 0; i < n; i++) v.Leaderboard[i] = Clean(leaderboard[i], 64);
         return v;
@@ -286,7 +286,7 @@ public static class CinemaCommands
     {
         // The size is clamped to 24..600 before comparing, so out-of-range requests at the limit
         // are no-ops.
-        inches = Math.Max(24, Math.Min(600, inches));
+        inches = Math.Max(CinemaState.MinInches, Math.Min(CinemaState.MaxInches, inches));
         if (Math.Abs(s.TvPose[4] - inches) < 0.5f) return s;
         var n = Next(s);
         // TvPose is written in place on the clone; this is only safe if Clone copies the array.
@@ -320,7 +320,7 @@ public static class CinemaCommands
     public static CinemaState SetZone(CinemaState s, float metres)
     {
         // Zone is clamped to 4..60 metres; changes under a quarter metre are ignored.
-        metres = Math.Max(4, Math.Min(60, metres));
+        metres = Math.Max(CinemaState.MinZone, Math.Min(CinemaState.MaxZone, metres));
         if (Math.Abs(s.ZoneSize - metres) < 0.25f) return s;
         var n = Next(s);
         n.ZoneSize = metres;

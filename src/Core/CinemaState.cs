@@ -53,10 +53,9 @@ namespace REPOCinema.Core
         public int[] VoteCounts = System.Array.Empty<int>();
 
         /// <summary>
-        /// A bit set of CinemaFeature flags. 1023 sets the lowest ten bits, so every feature starts
-        /// enabled.
+        /// A bit set of CinemaFeature flags. All sets every flag, so every feature starts enabled.
         /// </summary>
-        public int Features = 1023;
+        public int Features = (int)CinemaFeature.All;
 
         public const int MaxLine = 120;
         public string NowPlaying = "";
