@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using Photon.Pun;
 using REPOCinema.Core;
 using UnityEngine;
-using CFun = REPOCinema.Core.CinemaFeature;
 
 namespace REPOCinema
 {
@@ -95,7 +94,7 @@ namespace REPOCinema
             {
                 // Reactions are counted by the host and fed to rain on every client; out-of-range
                 // bytes are dropped inside each call.
-                if (code == 181 && data is byte r)
+                if (code == CinemaNetwork.ReactionEvent && data is byte r)
                 {
                     CountReaction(sender, r);
                     FeedRain(r);
@@ -117,7 +116,7 @@ namespace REPOCinema
             bool shownAtNew = s.NowPlayingShownAt > 0 && s.NowPlayingShownAt != _lastShownAt && Now - s.NowPlayingShownAt < 10;
             // The banner fires on a fresh rebroadcast within 10 seconds, on the start of showing,
             // or on a title change while showing.
-            if (s.Has(CFun.NowPlaying) && s.NowPlaying.Length > 0 && (shownAtNew || (showing && (!_wasShowing || s.NowPlaying != _lastTitle))))
+            if (s.Has(CinemaFeature.NowPlaying) && s.NowPlaying.Length > 0 && (shownAtNew || (showing && (!_wasShowing || s.NowPlaying != _lastTitle))))
                 _bannerUntil = Time.unscaledTime + 5f;
             _lastTitle = s.NowPlaying;
             _lastShownAt = s.NowPlayingShownAt;
@@ -136,7 +135,7 @@ namespace REPOCinema
                     foreach (var p in PhotonNetwork.PlayerListOthers) _viewersSeen.Add(p.ActorNumber);
 
                 // Summary on the way down, but only if something actually ran this long.
-                if (!showing && _wasShowing && s.Has(CFun.Stats) && Time.unscaledTime - _showStart >= 60f)
+                if (!showing && _wasShowing && s.Has(CinemaFeature.Stats) && Time.unscaledTime - _showStart >= 60f)
                     PublishStats();
             }
             _wasShowing = showing;
@@ -191,7 +190,7 @@ namespace REPOCinema
         void UpdateQuiz(CinemaState s)
         {
             // QuizActive is static so other components can see whether keys are taken by a quiz.
-            QuizActive = s != null && s.Has(CFun.Quiz) && s.QuizQuestion.Length > 0;
+            QuizActive = s != null && s.Has(CinemaFeature.Quiz) && s.QuizQuestion.Length > 0;
             if (!QuizActive) { _myAnswer = -1; return; }
             // An answer belongs to the quiz it was given in: a new quiz asked while the last one's
             // reveal still shows has another deadline and takes a new answer.
@@ -218,7 +217,7 @@ namespace REPOCinema
                         _scores[nick] = _scores.TryGetValue(nick, out int c) ? c + 1 : 1;
                     }
                 // Leaderboard holds the top five across all quizzes until ResetScores is called.
-                var board = _scores.OrderByDescending(kv => kv.Value).Take(5).Select(kv => $"{kv.Key}  {kv.Value}").ToArray();
+                var board = _scores.OrderByDescending(kv => kv.Value).Take(CinemaState.MaxBoard).Select(kv => $"{kv.Key}  {kv.Value}").ToArray();
                 Net.Publish(CinemaCommands.RevealQuiz(Net.Current, _quizCorrect, board));
                 _revealedAt = Now;
             }
@@ -247,7 +246,7 @@ namespace REPOCinema
         void FeedRain(byte r)
         {
             var s = Net.Gate.Current;
-            if (r >= 4 || s == null || !s.Has(CFun.EmojiRain)) return;
+            if (r >= 4 || s == null || !s.Has(CinemaFeature.EmojiRain)) return;
             var q = _recent[r];
             q.Add(Time.unscaledTime);
             // Keeps only taps within the last 2.5 seconds, e.g. taps at 0, 1 and 2.4 seconds
@@ -274,7 +273,7 @@ namespace REPOCinema
         // ── Spotlight on whoever is the host right now ──
         void UpdateSpotlight(CinemaState s, bool showing)
         {
-            var host = s != null && s.Has(CFun.Spotlight) && showing
+            var host = s != null && s.Has(CinemaFeature.Spotlight) && showing
                 ? SemiFunc.PlayerGetFromSteamID(CinemaIdentity.SteamIdOfActor(PhotonNetwork.MasterClient?.ActorNumber ?? -1))
                 : null;
             if (host == null) { if (_spot) _spot.enabled = false; return; }
@@ -343,7 +342,7 @@ namespace REPOCinema
             }
 
             // Intermission
-            if (s.Has(CFun.Intermission) && s.IntermissionUntil > now)
+            if (s.Has(CinemaFeature.Intermission) && s.IntermissionUntil > now)
             {
                 var secs = s.IntermissionUntil - now;
                 GUI.Box(new Rect(w / 2 - 230, h * 0.12f, 460, 110), "", _box);
@@ -353,7 +352,7 @@ namespace REPOCinema
             }
 
             // One-line announcement
-            if (s.Has(CFun.Announcements) && s.AnnounceUntil > now && s.Announcement.Length > 0)
+            if (s.Has(CinemaFeature.Announcements) && s.AnnounceUntil > now && s.Announcement.Length > 0)
                 GUI.Box(new Rect(w / 2 - 320, h * 0.30f, 640, 90),
                     "<size=16><color=#FFD700>ANNOUNCEMENT</color></size>\n<size=26>" + s.Announcement + "</size>", _box);
 
@@ -377,7 +376,7 @@ namespace REPOCinema
             }
 
             // Stats
-            if (s.Has(CFun.Stats) && s.StatsUntil > now && s.StatsText.Length > 0)
+            if (s.Has(CinemaFeature.Stats) && s.StatsUntil > now && s.StatsText.Length > 0)
                 GUI.Box(new Rect(w / 2 - 300, h * 0.62f, 600, 170), s.StatsText.Replace("  |  ", "\n"), _box);
         }
 

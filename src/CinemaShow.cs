@@ -98,7 +98,7 @@ namespace REPOCinema
         public void Command(Cmd cmd, string url = "", double value = 0)
         {
             if (Net.CanControl) { Apply(cmd, url, value); return; }
-            if (IsHelper) Net.SendToHost(180, new object[] { (byte)cmd, url ?? "", value });
+            if (IsHelper) Net.SendToHost(CinemaNetwork.HelperEvent, new object[] { (byte)cmd, url ?? "", value });
         }
 
         /// <summary>Apply a host command locally (used for local presses and for
@@ -132,7 +132,7 @@ namespace REPOCinema
             }
             // Reference comparison: the command helpers return the same instance when nothing
             // changed, and then nothing is published.
-            if ((object)next != (object)s) Net.Publish(next);
+            if (next != s) Net.Publish(next);
         }
 
         // ---------- extra events from the audience ----------
@@ -141,14 +141,14 @@ namespace REPOCinema
         {
             try
             {
-                if (code == 181 && data is byte r) { ShowReaction(sender, r); return; }
+                if (code == CinemaNetwork.ReactionEvent && data is byte r) { ShowReaction(sender, r); return; }
 
                 // Only the host tallies votes; a repeated vote from the same actor replaces the
                 // earlier one.
-                if (code == 179 && Net.CanControl && data is byte v) { _votes[sender] = v; return; }
+                if (code == CinemaNetwork.VoteEvent && Net.CanControl && data is byte v) { _votes[sender] = v; return; }
 
                 // a helper-controller's remote command
-                if (code == 180 && Net.CanControl && data is object[] hc && hc.Length == 3)
+                if (code == CinemaNetwork.HelperEvent && Net.CanControl && data is object[] hc && hc.Length == 3)
                 {
                     string steam = CinemaIdentity.SteamIdOfActor(sender);
                     var helpers = Net.Current.Helpers;
@@ -302,7 +302,7 @@ namespace REPOCinema
                 var withCounts = CinemaCommands.SetVoteCounts(Net.Current, counts);
                 // Published only when the counts actually changed, to avoid resending the same
                 // state every half second.
-                if ((object)withCounts != (object)Net.Current) Net.Publish(withCounts);
+                if (withCounts != Net.Current) Net.Publish(withCounts);
             }
 
             if (CinemaNetwork.Now >= s.VoteEnds)
@@ -353,7 +353,7 @@ namespace REPOCinema
             // One reaction per second from this client.
             if (Time.unscaledTime < _nextReaction) return;
             _nextReaction = Time.unscaledTime + 1f;
-            Net.SendToAll(181, (byte)i);
+            Net.SendToAll(CinemaNetwork.ReactionEvent, (byte)i);
             REPOCinemaPlugin.Log.LogInfo("Reaction sent: " + ReactionText[i]);
         }
 
@@ -370,7 +370,7 @@ namespace REPOCinema
             var s = Net.Gate.Current;
             if (!VoteActive(s) || i < 0 || i >= s.VoteTitles.Length) return;
             _myVote = i;                                 // show the pick right away
-            Net.SendToHost(179, (byte)i);
+            Net.SendToHost(CinemaNetwork.VoteEvent, (byte)i);
         }
 
         private void ShowReaction(int sender, byte r)
