@@ -21,7 +21,7 @@ namespace REPOCinema
 
         private string _url = "";
         private string _localError = "";
-        private Rect _window = new Rect(40f, 40f, 760f, 600f);
+        private Rect _window = new Rect(40f, 40f, WindowWidth, WindowHeight);
         private const float WindowHeight = 600f;
         private readonly CinemaUrlValidator _validator = new CinemaUrlValidator(null);
 
@@ -65,7 +65,7 @@ namespace REPOCinema
             Texture2D field = Tex(new Color(0.06f, 0.06f, 0.08f));
             Texture2D accent = Tex(new Color(0.85f, 0.65f, 0.1f));
             Color text = new Color(0.9f, 0.9f, 0.92f);
-            var sk = UnityEngine.Object.Instantiate(UnityEngine.GUI.skin);
+            var sk = UnityEngine.Object.Instantiate(GUI.skin);
             sk.hideFlags = HideFlags.HideAndDontSave;
             Flat(sk.window, panel, panel, text);
             sk.window.onNormal.background = panel;
@@ -105,8 +105,8 @@ namespace REPOCinema
             // _scanFrom is set to the current time so that DrawBanner plays the scanner sweep and
             // then shows "ACCESS GRANTED". The join path sets it to -1 instead, which skips the
             // scanner.
-            Instance._bannerUntil = UnityEngine.Time.unscaledTime + seconds;
-            Instance._scanFrom = UnityEngine.Time.unscaledTime;
+            Instance._bannerUntil = Time.unscaledTime + seconds;
+            Instance._scanFrom = Time.unscaledTime;
             Instance._hintUntil = 0f;   // the big ticket replaces the small hint banner
         }
 
@@ -144,15 +144,15 @@ namespace REPOCinema
                 {
                     _hintShown = true;
                     bool welcomeRoom = REPOCinemaPlugin.WelcomeRoomEnabled.Value;
-                    _bannerLen = 8f;
+                    _bannerLen = BannerSeconds;
                     _scanFrom = -1f;
                     // With the welcome room on, the big ticket is not shown here (_bannerUntil of
                     // 0 has already passed), and only the small hint appears, for 4 s. Otherwise
-                    // the ticket runs for 8 s and the hint follows it. MaxLift (12 s) is added as
-                    // extra hint time in both cases; for example, without the welcome room the
-                    // hint ends 8 + 12 = 20 s after joining.
-                    _bannerUntil = welcomeRoom ? 0f : UnityEngine.Time.unscaledTime + 8f;
-                    _hintUntil = (welcomeRoom ? UnityEngine.Time.unscaledTime + 4f : _bannerUntil) + MaxLift;
+                    // the ticket runs for 8 s and the hint follows it. 12 s are added as extra
+                    // hint time in both cases; for example, without the welcome room the hint
+                    // ends 8 + 12 = 20 s after joining.
+                    _bannerUntil = welcomeRoom ? 0f : Time.unscaledTime + BannerSeconds;
+                    _hintUntil = (welcomeRoom ? Time.unscaledTime + 4f : _bannerUntil) + 12f;
                 }
             }
 
@@ -174,10 +174,10 @@ namespace REPOCinema
             // change, so a drag or a burst of wheel steps sends one state update instead of many.
             // Setting the timestamp to float.MaxValue afterwards disarms the check until the
             // slider moves again.
-            if (_pendingInches > 0f && UnityEngine.Time.unscaledTime - _pendingAt > 0.3f && _net.CanControl)
+            if (_pendingInches > 0f && Time.unscaledTime - _pendingAt > 0.3f && _net.CanControl)
             {
                 var cur = _net.Current;
-                var next = REPOCinema.Core.CinemaCommands.Resize(cur, _pendingInches);
+                var next = CinemaCommands.Resize(cur, _pendingInches);
                 // A reference comparison is used because CinemaCommands returns the same object
                 // when nothing changed; publishing it anyway would send an update that changes
                 // nothing.
@@ -186,10 +186,10 @@ namespace REPOCinema
             }
             // The float-zone slider uses the same 0.3 s settle delay as the screen size, with its
             // own value and timestamp.
-            if (_pendingZone > 0f && UnityEngine.Time.unscaledTime - _pendingZoneAt > 0.3f && _net.CanControl)
+            if (_pendingZone > 0f && Time.unscaledTime - _pendingZoneAt > 0.3f && _net.CanControl)
             {
                 var cur = _net.Current;
-                var next = REPOCinema.Core.CinemaCommands.SetZone(cur, _pendingZone);
+                var next = CinemaCommands.SetZone(cur, _pendingZone);
                 if (!ReferenceEquals(next, cur)) _net.Publish(next);
                 _pendingZoneAt = float.MaxValue;
             }
@@ -343,7 +343,7 @@ namespace REPOCinema
                     _carryDist = Mathf.Clamp(_carryDist + wheel * 0.5f, 2f, 40f);
                 else                        // mouse wheel: size, in exact multiples of ±10%
                     _carryInches = Mathf.Clamp(Mathf.Round(_carryInches * (1f + 0.1f * Mathf.Sign(wheel))),
-                                               24f, WindowHeight);
+                                               CinemaState.MinInches, CinemaState.MaxInches);
             }
 
             Vector3 flat = Vector3.ProjectOnPlane(cam.transform.forward, Vector3.up).normalized;
@@ -397,7 +397,7 @@ namespace REPOCinema
 
         // --- welcome banner from the management TV --------------------------------
 
-        private float _bannerLen = 8f;
+        private float _bannerLen = BannerSeconds;
         private float _scanFrom = -1f;
         private string _seat = "";
         private string _entered = "";
@@ -426,7 +426,7 @@ namespace REPOCinema
                 _seat = "Row " + (char)('A' + rnd.Next(8)) + "  Seat " + rnd.Next(1, 21);
                 _entered = System.DateTime.Now.ToString("HH:mm");
             }
-            float now = UnityEngine.Time.unscaledTime;
+            float now = Time.unscaledTime;
             float remaining = _bannerUntil - now;
             // elapsed counts up from the start of the ticket and remaining counts down to its end.
             // Taking the smaller of the two gives a 0.6 s fade at each end; for example, 0.3 s in,
@@ -446,7 +446,7 @@ namespace REPOCinema
             var stubRect = new Rect(bodyRect.xMax, rect.y, stubWidth, rect.height);
             string rawTitle = CinemaWelcome.MyTitle;
             Color edge = rawTitle.Length > 0
-                ? (new Color(0.68f, 0.4f, 1f, fade))
+                ? new Color(0.68f, 0.4f, 1f, fade)
                 : new Color(1f, 0.82f, 0.25f, fade);
             string hex = rawTitle.Length > 0 ? "#B57BFF" : "#FFD700";
             // Ticket base: dark body and a slightly lighter stub.
@@ -578,11 +578,11 @@ namespace REPOCinema
                 }
                 DrawCarryHint();
             }
-            if (UnityEngine.Time.unscaledTime < _bannerUntil)
+            if (Time.unscaledTime < _bannerUntil)
             {
                 DrawBanner();
             }
-            else if (UnityEngine.Time.unscaledTime < _hintUntil)
+            else if (Time.unscaledTime < _hintUntil)
             {
                 // This style is built again on every OnGUI call for as long as the hint is
                 // visible.
@@ -892,7 +892,7 @@ namespace REPOCinema
             GUILayout.Label("Direct HTTPS .mp4/.webm link (H.264 + AAC recommended).", _hint);
             GUILayout.BeginHorizontal();
             GUI.SetNextControlName(UrlField);
-            _url = GUILayout.TextField(_url, 2048, GUILayout.Width(470f));
+            _url = GUILayout.TextField(_url, CinemaUrlValidator.MaxLength, GUILayout.Width(470f));
             if (GUILayout.Button("Paste", GUILayout.Width(55f))) _url = (GUIUtility.systemCopyBuffer ?? "").Trim();
             if (GUILayout.Button("Clear", GUILayout.Width(50f))) { _url = ""; _localError = ""; }
             GUILayout.EndHorizontal();
@@ -915,10 +915,10 @@ namespace REPOCinema
                 Show.Command(s.Status == PlaybackStatus.Playing ? CinemaShow.Cmd.Pause : CinemaShow.Cmd.Play, "", 0);
             if (GUILayout.Button("Stop", GUILayout.Height(30f))) Show.Command(CinemaShow.Cmd.Stop, "", 0);
             GUILayout.EndHorizontal();
-                GUILayout.BeginHorizontal();
-                foreach (int d in new[] { -30, -10, 10, 30 })
-                    if (GUILayout.Button((d > 0 ? "+" : "") + d + "s")) Show.Command(CinemaShow.Cmd.Seek, "", d);
-                GUILayout.EndHorizontal();
+            GUILayout.BeginHorizontal();
+            foreach (int d in new[] { -30, -10, 10, 30 })
+                if (GUILayout.Button((d > 0 ? "+" : "") + d + "s")) Show.Command(CinemaShow.Cmd.Seek, "", d);
+            GUILayout.EndHorizontal();
 
             if (!host) return;
 
@@ -950,13 +950,13 @@ namespace REPOCinema
             GUILayout.Label("Screen size: " + _pendingInches.ToString("0") + "\"", GUILayout.Width(140f));
             // The value is rounded to whole inches, so a change is only recorded when the slider
             // crosses a whole number.
-            float inches = Mathf.Round(GUILayout.HorizontalSlider(_pendingInches, 24f, WindowHeight));
+            float inches = Mathf.Round(GUILayout.HorizontalSlider(_pendingInches, CinemaState.MinInches, CinemaState.MaxInches));
             if (inches != _pendingInches) { _pendingInches = inches; _pendingAt = Time.unscaledTime; }
             GUILayout.EndHorizontal();
             if (_pendingZone < 0f) _pendingZone = s.ZoneSize;
             GUILayout.BeginHorizontal();
             GUILayout.Label("Float zone: " + _pendingZone.ToString("0") + " m", GUILayout.Width(140f));
-            float zone = Mathf.Round(GUILayout.HorizontalSlider(_pendingZone, 4f, 60f));
+            float zone = Mathf.Round(GUILayout.HorizontalSlider(_pendingZone, CinemaState.MinZone, CinemaState.MaxZone));
             if (zone != _pendingZone) { _pendingZone = zone; _pendingZoneAt = Time.unscaledTime; }
             GUILayout.EndHorizontal();
             GUILayout.Space(4f);
@@ -1033,7 +1033,7 @@ namespace REPOCinema
                 "A message in the middle of everyone's screen for 8 s."))
             {
                 GUILayout.BeginHorizontal();
-                _announce = GUILayout.TextField(_announce, 120, GUILayout.Width(470f));
+                _announce = GUILayout.TextField(_announce, CinemaState.MaxLine, GUILayout.Width(470f));
                 // Messages that are empty or only whitespace are not sent.
                 if (GUILayout.Button("Send", GUILayout.Width(80f)) && _announce.Trim().Length > 0)
                     _net.Publish(CinemaCommands.Announce(_net.Current, _announce, now, 8));
@@ -1063,8 +1063,8 @@ namespace REPOCinema
                 {
                     GUILayout.BeginHorizontal();
                     GUILayout.Label((i + 1) + ".", GUILayout.Width(18f));
-                    _voteTitles[i] = GUILayout.TextField(_voteTitles[i], 32, GUILayout.Width(150f));
-                    _voteUrls[i] = GUILayout.TextField(_voteUrls[i], 2048, GUILayout.Width(320f));
+                    _voteTitles[i] = GUILayout.TextField(_voteTitles[i], CinemaState.MaxTitle, GUILayout.Width(150f));
+                    _voteUrls[i] = GUILayout.TextField(_voteUrls[i], CinemaUrlValidator.MaxLength, GUILayout.Width(320f));
                     if (GUILayout.Button("Paste", GUILayout.Width(55f)))
                         _voteUrls[i] = (GUIUtility.systemCopyBuffer ?? "").Trim();
                     GUILayout.EndHorizontal();
@@ -1105,7 +1105,7 @@ namespace REPOCinema
             if (Switch(s, CinemaFeature.Quiz, "Quiz",
                 "A question with 2-3 answers; points for correct answers."))
             {
-                _quizQ = GUILayout.TextField(_quizQ, 120);
+                _quizQ = GUILayout.TextField(_quizQ, CinemaState.MaxLine);
                 for (int i = 0; i < 3; i++)
                 {
                     GUILayout.BeginHorizontal();
