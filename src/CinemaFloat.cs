@@ -69,7 +69,7 @@ public class CinemaFloat : MonoBehaviour
         if (!_floating || pc == null || pc.rb.isKinematic) return;
 
         // jump climbs, crouch descends
-        float targetV = _up ? VerticalSpeed : _down ? -2.5f : 0f;
+        float targetV = _up ? VerticalSpeed : _down ? -VerticalSpeed : 0f;
 
         // cap the climb once the camera is above the TV's top edge plus a margin
         Camera cam = Camera.main;
@@ -78,12 +78,11 @@ public class CinemaFloat : MonoBehaviour
             targetV = 0f;
 
         // blend the vertical velocity toward the target
-        const float accel = Acceleration;
         var v = pc.rb.velocity;
         float wasV = v.y;
         // With 6 m/s² at a 0.02 s step, vertical speed changes at most 0.12 m/s per step, so 0 to
         // 2.5 takes about 0.42 s.
-        v.y = Mathf.MoveTowards(v.y, targetV, accel * Time.fixedDeltaTime);
+        v.y = Mathf.MoveTowards(v.y, targetV, Acceleration * Time.fixedDeltaTime);
         pc.rb.velocity = v;
 
         // blocked crouch: descending is asked for but the player isn't moving

@@ -269,7 +269,7 @@ public class CinemaNetwork : MonoBehaviour, IOnEventCallback, IInRoomCallbacks, 
         string r = (REPOCinemaPlugin.RoomName.Value ?? "")
             .Replace("<", "").Replace(">", "").Trim();
         // 32 is a count of UTF-16 code units; a cut can split a surrogate pair.
-        return r.Length <= 32 ? r : r.Substring(0, 32);
+        return r.Length <= CinemaState.MaxRoomName ? r : r.Substring(0, CinemaState.MaxRoomName);
     }
 
     /// <summary>

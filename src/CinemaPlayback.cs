@@ -153,13 +153,13 @@ namespace REPOCinema
                 bool ready = (_vp != null && _preparedUrl.Length > 0) || (_target.StreamLive && Stream != null && Stream.HasFrame);
                 if (_tv == null || !ready) return false;
                 var cam = Camera.main;
-                return cam != null && Vector3.Distance(cam.transform.position, _tv.Screen.transform.position) <= 25f;
+                return cam != null && Vector3.Distance(cam.transform.position, _tv.Screen.transform.position) <= CinemaModeRender.WatchDistance;
             }
         }
 
         // ---------------- loading ----------------
 
-        private System.Collections.IEnumerator LoadRoutine(string url)
+        private IEnumerator LoadRoutine(string url)
         {
             SetStatus("Checking link...");
             // Preflight: validate host and scheme off the main thread, follow redirects, and
@@ -237,7 +237,7 @@ namespace REPOCinema
             string contentType = null;
             // Up to five redirects are followed: hop 0 is the original URL, so a sixth redirect
             // response ends the loop with "Too many redirects."
-            for (int hop = 0; hop <= 5; hop++)
+            for (int hop = 0; hop <= CinemaUrlValidator.MaxRedirects; hop++)
             {
                 // Host validation can block on DNS — keep it off the main thread.
                 var check = System.Threading.Tasks.Task.Run(() => _validator.Validate(current));

@@ -1,3 +1,4 @@
+using REPOCinema.Core;
 using UnityEngine;
 
 namespace REPOCinema
@@ -60,7 +61,7 @@ namespace REPOCinema
         /// <summary>Sizes the screen to a diagonal in inches (24 to 600), keeping its lower edge.</summary>
         public void Layout(float inches)
         {
-            float d = Mathf.Clamp(inches, 24f, 600f) * 0.0254f;
+            float d = Mathf.Clamp(inches, CinemaState.MinInches, CinemaState.MaxInches) * 0.0254f;
             // 16:9 diagonal: width = d * 16 / sqrt(337), height = d * 9 / sqrt(337).
             float w = d * 16f / 18.3576f, h = d * 9f / 18.3576f;
             var centre = new Vector3(0f, ScreenBottom + h / 2f, 0f);
