@@ -223,8 +223,8 @@ namespace REPOCinema
                 bulb.GetComponent<Renderer>().sharedMaterial = Glow(new Color(1f, 0.7f, 0.4f));
                 Lamp(p + Vector3.down * 0.2f, new Color(1f, 0.62f, 0.3f), 5f, 0.9f);
             }
-            Sign(new Vector3(-15.5f, CubeH, 19.85f), 0, "BAR", 0.05f, new Color(1f, 0.45f, 0.2f));
-            Lamp(new Vector3(-15.5f, CubeH, 18.8f), new Color(1f, 0.45f, 0.2f), 6f, 1f);
+            Sign(new Vector3(-15.5f, 3.6f, 19.85f), 0, "BAR", 0.05f, new Color(1f, 0.45f, 0.2f));
+            Lamp(new Vector3(-15.5f, 3.6f, 18.8f), new Color(1f, 0.45f, 0.2f), 6f, 1f);
         }
 
         private void Lounge()
@@ -340,15 +340,15 @@ namespace REPOCinema
                 float yaw = s > 0 ? 90f : 270f;
                 // z × s > 0 picks z 8 on the right wall and z −8 on the left wall for the second
                 // colour and text.
-                bool pink = z * s > 0;
+                bool team = z * s > 0;
                 Vector3 c = new Vector3(s * 19.7f, CubeY, z);
                 Box("Banner", c, new Vector3(0.05f, 4.6f, 2.4f),
-                    Glow(pink ? teamColor : roomColor), false);
+                    Glow(team ? teamColor : roomColor), false);
                 Box("BannerRod", c + new Vector3(0, 2.35f, 0),
                     new Vector3(0.08f, 0.08f, 2.8f), Lit(new Color(0.6f, 0.5f, 0.2f)), false);
-                Sign(c + new Vector3(-s * 0.06f, 0.6f, 0), yaw, pink ? "ORBIT\n42" : "NOVA",
+                Sign(c + new Vector3(-s * 0.06f, 0.6f, 0), yaw, team ? "ORBIT\n42" : "NOVA",
                     0.075f, Color.white);
-                Lamp(c + new Vector3(-s * 1.5f, 0, 0), pink ? new Color(0.3f, 1f, 0.5f) : new Color(0.6f, 0.4f, 1f), 5f, 1.2f);
+                Lamp(c + new Vector3(-s * 1.5f, 0, 0), team ? new Color(0.3f, 1f, 0.5f) : new Color(0.6f, 0.4f, 1f), 5f, 1.2f);
             }
         }
 
@@ -441,11 +441,11 @@ namespace REPOCinema
         private void UpdateCinema()
         {
             Camera cam = Camera.main;
-            foreach ((TextMesh a, TextMesh b, Transform face) in _boards)
+            foreach ((TextMesh left, TextMesh right, Transform face) in _boards)
             {
                 // Board text shows only to a camera on the board's front side.
                 bool seen = Facing(face, cam);
-                a.gameObject.SetActive(seen); b.gameObject.SetActive(seen);
+                left.gameObject.SetActive(seen); right.gameObject.SetActive(seen);
             }
             string direction = "";
             if (_feedCam != null)
@@ -811,9 +811,9 @@ namespace REPOCinema
             face.SetParent(_build, false);
             face.localPosition = c + new Vector3(-0.08f, 0, 0);
             face.localRotation = Quaternion.Euler(0, 90, 0);
-            TextMesh riot = FaceText(face, new Vector3(-3.9f, 2.05f, 0), TextAnchor.UpperLeft, 0.032f);
-            riot.text = "<color=#FFD15A><b>VIP MEMBERS</b></color>";
-            _vipBoards.Add((riot, face));
+            TextMesh vipText = FaceText(face, new Vector3(-3.9f, 2.05f, 0), TextAnchor.UpperLeft, 0.032f);
+            vipText.text = "<color=#FFD15A><b>VIP MEMBERS</b></color>";
+            _vipBoards.Add((vipText, face));
             Lamp(c + new Vector3(-1.5f, 0, 0), new Color(1f, 0.8f, 0.4f), 5f, 0.8f);
         }
 
@@ -990,7 +990,7 @@ namespace REPOCinema
             TextMesh t = go.AddComponent<TextMesh>();
             t.font = TextFont; t.fontSize = 96; t.characterSize = size; t.richText = true;
             t.anchor = anchor; t.alignment = anchor == TextAnchor.UpperLeft ? TextAlignment.Left : TextAlignment.Center;
-            ((Renderer)go.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            go.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
             return t;
         }
 
@@ -1005,7 +1005,7 @@ namespace REPOCinema
             t.fontStyle = FontStyle.Bold;
             t.anchor = TextAnchor.MiddleCenter; t.alignment = TextAlignment.Center;
             t.text = "<color=#" + ColorUtility.ToHtmlStringRGB(color) + ">" + text + "</color>";
-            ((Renderer)go.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            go.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
         }
 
         private void Lamp(Vector3 at, Color color, float range, float intensity)
@@ -1349,7 +1349,7 @@ namespace REPOCinema
             sign.anchor = TextAnchor.MiddleCenter;
             sign.alignment = TextAlignment.Center;
             sign.text = "<color=#" + ColorUtility.ToHtmlStringRGB(Color.Lerp(color, Color.white, 0.55f)) + ">" + label + "</color>";
-            ((Renderer)signGo.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            signGo.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
             Light signLight = new GameObject("SignLight").AddComponent<Light>();
             signLight.transform.SetParent(doorT, false);
             signLight.transform.localPosition = new Vector3(0, 3.05f, -0.7f);
@@ -1429,7 +1429,7 @@ namespace REPOCinema
         // ---- visitor boards and greetings ----
 
         private readonly HashSet<string> _inRoom = new HashSet<string>();
-        private readonly List<(TextMesh a, TextMesh b, Transform face)> _boards = new List<(TextMesh, TextMesh, Transform)>();
+        private readonly List<(TextMesh left, TextMesh right, Transform face)> _boards = new List<(TextMesh, TextMesh, Transform)>();
 
         // A VIP arriving: their name on the boards, the room lights warming for a couple
         // of seconds and a fanfare.
@@ -1494,8 +1494,8 @@ namespace REPOCinema
                     if (l != null) l.color = c;
             // The VIP card replaces both boards for 6 s after the arrival.
             if (Time.unscaledTime < _vipShowUntil)
-                foreach ((TextMesh top, TextMesh right, _) in _boards)
-                { top.text = _vipShowText; right.text = ""; }
+                foreach ((TextMesh left, TextMesh right, _) in _boards)
+                { left.text = _vipShowText; right.text = ""; }
         }
 
         private void RememberRoomLights()
@@ -1839,10 +1839,10 @@ namespace REPOCinema
             Material gold = Glow(new Color(0.9f, 0.65f, 0.15f));
             Box("Floor", new Vector3(0, -0.1f, 0), new Vector3(12, 0.2f, 12), wood, true);
             Box("Ceiling", new Vector3(0, 5.1f, 0), new Vector3(12, 0.2f, 12), ceiling, true);
-            Box("WallFront", new Vector3(0, 2.5f, 6.1f), new Vector3(12, 5, 0.2f), crimson, true);
-            Box("WallBack", new Vector3(0, 2.5f, -6.1f), new Vector3(12, 5, 0.2f), crimson, true);
-            Box("WallRight", new Vector3(6.1f, 2.5f, 0), new Vector3(0.2f, 5, 12), crimson, true);
-            Box("WallLeft", new Vector3(-6.1f, 2.5f, 0), new Vector3(0.2f, 5, 12), crimson, true);
+            Box("WallFront", new Vector3(0, 2.5f, 6.1f), new Vector3(12, Height, 0.2f), crimson, true);
+            Box("WallBack", new Vector3(0, 2.5f, -6.1f), new Vector3(12, Height, 0.2f), crimson, true);
+            Box("WallRight", new Vector3(6.1f, 2.5f, 0), new Vector3(0.2f, Height, 12), crimson, true);
+            Box("WallLeft", new Vector3(-6.1f, 2.5f, 0), new Vector3(0.2f, Height, 12), crimson, true);
 
             // a wood panel along the bottom of each wall
             for (int w = 0; w < 4; w++)
@@ -1914,7 +1914,7 @@ namespace REPOCinema
             t.anchor = TextAnchor.MiddleCenter;
             t.alignment = TextAlignment.Center;
             t.fontStyle = FontStyle.Bold;
-            ((Renderer)tg.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            tg.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
             string clean = Clean(line);
             // Lines longer than 30 characters shrink the text: 45 characters gives 0.045 × 30 / 45
             // = 0.03.
@@ -2017,13 +2017,13 @@ namespace REPOCinema
 
         private void Button()
         {
-            Material base_ = Lit(new Color(0.25f, 0.25f, 0.28f));
+            Material standMat = Lit(new Color(0.25f, 0.25f, 0.28f));
             // door 1: back to the truck. door 2: to the cinema room.
             MakeDoor(_root.transform, new Vector3(-1.9f, 0, 1.4f), 0, "TO TRUCK",
                 new Color(1f, 0.6f, 0.2f), true, "Go to the truck", () => StartCoroutine(Exit()));
             MakeDoor(_root.transform, new Vector3(1.9f, 0, 1.4f), 0, "CINEMA ROOM",
                 new Color(0.55f, 0.35f, 1f), true, "Go to the cinema room", () => StartCoroutine(Move(GoCinema)));
-            Cyl("MusicStand", new Vector3(0, 0.45f, 0.6f), new Vector3(0.35f, 0.45f, 0.35f), base_, true);
+            Cyl("MusicStand", new Vector3(0, 0.45f, 0.6f), new Vector3(0.35f, 0.45f, 0.35f), standMat, true);
             GameObject musicBtn = Cyl("MusicButton", new Vector3(0, 0.93f, 0.6f), Vector3.one, Glow(Color.green), false);
             musicBtn.transform.localScale = new Vector3(0.24f, 0.04f, 0.24f);
             _musicButton = musicBtn.transform;
@@ -2040,7 +2040,7 @@ namespace REPOCinema
             _musicLabel.fontStyle = FontStyle.Bold;
             _musicLabel.anchor = TextAnchor.MiddleCenter;
             _musicLabel.alignment = TextAlignment.Center;
-            ((Renderer)label.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            label.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
         }
 
         private void Animate()
@@ -2124,7 +2124,7 @@ namespace REPOCinema
             t.anchor = TextAnchor.MiddleCenter;
             t.alignment = TextAlignment.Center;
             t.text = "<color=#FFFFFF>Welcome,</color> <color=#FFD15A>" + name + "</color>";
-            ((Renderer)go.GetComponent<MeshRenderer>()).sharedMaterial = TextFont.material;
+            go.GetComponent<MeshRenderer>().sharedMaterial = TextFont.material;
             Light l = new GameObject("CarpetNameLight").AddComponent<Light>();
             l.transform.SetParent(_root.transform, false);
             l.transform.localPosition = new Vector3(0, 3.95f, 0.6f);
@@ -2150,18 +2150,18 @@ namespace REPOCinema
         // png/jpg in the config folder for this key, or null
         private static Texture2D LoadPicture(string name)
         {
-            foreach (string e in new[] { ".png", ".jpg", ".jpeg" })
+            foreach (string ext in new[] { ".png", ".jpg", ".jpeg" })
             {
-                string f = Path.Combine(Folder, name + e);
+                string f = Path.Combine(Folder, name + ext);
                 if (!File.Exists(f)) continue;
                 try
                 {
                     Texture2D t = new Texture2D(2, 2);
                     if (ImageConversion.LoadImage(t, File.ReadAllBytes(f))) return t;
                 }
-                catch (Exception e2)
+                catch (Exception e)
                 {
-                    REPOCinemaPlugin.Log.LogWarning("Welcome room picture " + f + ": " + e2.Message);
+                    REPOCinemaPlugin.Log.LogWarning("Welcome room picture " + f + ": " + e.Message);
                 }
             }
             return null;
