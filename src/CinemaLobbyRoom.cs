@@ -1785,7 +1785,7 @@ namespace REPOCinema
             pc.transform.rotation = rot;
             pc.rb.position = pos;
             pc.rb.rotation = rot;
-            pc.rb.linearVelocity = Vector3.zero;
+            pc.rb.velocity = Vector3.zero;
             PlayerAvatar avatar = PlayerAvatar.instance;
             if (avatar != null)
             {
@@ -1794,7 +1794,7 @@ namespace REPOCinema
                 {
                     rb.position = pos;
                     rb.rotation = rot;
-                    rb.linearVelocity = Vector3.zero;
+                    rb.velocity = Vector3.zero;
                 }
                 avatar.transform.position = pos;
                 avatar.transform.rotation = rot;

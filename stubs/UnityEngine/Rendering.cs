@@ -154,7 +154,6 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
